@@ -175,7 +175,7 @@ namespace MeridianMail.ViewModels
             UserInput = string.Empty;
             // The conversation is dropped first, then the current mailbox selection is pushed
             // again so the new session still holds it.
-            _sessionState.Reset(forgetConversation: true);
+            _sessionState.Reset(createSafePoint: true);
             _sessionState.UpdateMailboxContext(_selectedEmailContext, _visibleEmailContext, _folderContext);
             // Rebuilt after the reset so the text carries the session id of the new state.
             EmailContext = BuildStaticMailContext();
@@ -186,7 +186,7 @@ namespace MeridianMail.ViewModels
         {
             Messages.Clear();
             UserInput = string.Empty;
-            _sessionState.Reset(forgetConversation: true);
+            _sessionState.Reset(createSafePoint: true);
             _sessionState.UpdateMailboxContext(_selectedEmailContext, _visibleEmailContext, _folderContext);
             EmailContext = BuildStaticMailContext();
             RefreshContextLabel();

@@ -8,6 +8,7 @@ using MimeKit.Utils;
 using Serilog;
 using System.Text.RegularExpressions;
 using StatusItems = MailKit.StatusItems;
+using MailFolder = MeridianMail.Models.MailFolder;
 
 namespace MeridianMail.Services.Email;
 

@@ -858,6 +858,7 @@ public sealed partial class DatabaseService : IDatabaseService, IDisposable
         {
             list.Add(new SendLaterEntry
             {
+                Id = Convert.ToInt32(reader["id"]),
                 To = reader["to_addr"].ToString()!,
                 Cc = reader["cc_addr"]?.ToString(),
                 Bcc = reader["bcc_addr"]?.ToString(),

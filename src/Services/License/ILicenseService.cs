@@ -1,0 +1,12 @@
+using MeridianMail.Models;
+
+namespace MeridianMail.Services.License;
+
+public interface ILicenseService
+{
+    LicenseInfo CurrentLicense { get; }
+    event Action<LicenseInfo>? LicenseChanged;
+    Task<LicenseInfo> ActivateAsync(string licenseKey);
+    Task<LicenseInfo> ValidateAsync();
+    Task DeactivateAsync();
+}

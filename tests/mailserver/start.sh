@@ -5,8 +5,8 @@
 # Idempotent: a second run rewrites the configuration and reloads the running servers.
 set -euo pipefail
 
-here=$(cd "$(dirname "$0")" && pwd)
-run="$here/run"
+
+run=/var/lib/meridian-mailserver
 users=(alice bob)
 
 if ! dpkg -s dovecot-imapd dovecot-lmtpd postfix >/dev/null 2>&1; then

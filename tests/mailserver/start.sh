@@ -5,7 +5,7 @@
 # bob (password "<user>-secret"). Any address also signs in with XOAUTH2 using an HS256 token signed
 # with google_key below, the key the tests give the Google sign-in stand-in (MERIDIAN_GOOGLE_SIGNING_KEY).
 # imap.gmail.com and smtp.gmail.com point at 127.0.0.1, and both servers present a certificate for
-# them and localhost from a test authority that this machine trusts.
+# them and localhost that this machine trusts.
 # Idempotent: a second run rewrites the configuration and reloads the running servers.
 set -euo pipefail
 
@@ -41,19 +41,18 @@ CONF
 
 grep -qx "127.0.0.1 imap.gmail.com smtp.gmail.com" /etc/hosts || echo "127.0.0.1 imap.gmail.com smtp.gmail.com" >> /etc/hosts
 
-# Test authority and server certificate, made once; the authority is added to the system store.
+# The servers' certificate is its own test authority (self-signed), made once and added to the
+# system store. A certificate below an authority would fail .NET's revocation check (no CRL to fetch);
+# a trusted root is not checked.
 if [ ! -f "$tls/server.crt" ]; then
   mkdir -p "$tls"
-  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=Meridian Mail test authority" \
-    -keyout "$tls/ca.key" -out "$tls/ca.crt" 2>/dev/null
-  openssl req -newkey rsa:2048 -nodes -subj "/CN=localhost" -keyout "$tls/server.key" -out "$tls/server.csr" 2>/dev/null
-  printf "subjectAltName = DNS:imap.gmail.com, DNS:smtp.gmail.com, DNS:localhost\nextendedKeyUsage = serverAuth\n" > "$tls/server.ext"
-  openssl x509 -req -in "$tls/server.csr" -CA "$tls/ca.crt" -CAkey "$tls/ca.key" -CAcreateserial -days 825 \
-    -extfile "$tls/server.ext" -out "$tls/server.crt" 2>/dev/null
-  chmod 600 "$tls/ca.key" "$tls/server.key"
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=Meridian Mail test servers" \
+    -addext "subjectAltName = DNS:imap.gmail.com, DNS:smtp.gmail.com, DNS:localhost" \
+    -addext "extendedKeyUsage = serverAuth" -keyout "$tls/server.key" -out "$tls/server.crt" 2>/dev/null
+  chmod 600 "$tls/server.key"
 fi
-if ! cmp -s "$tls/ca.crt" /usr/local/share/ca-certificates/meridian-mail-test-ca.crt; then
-  cp "$tls/ca.crt" /usr/local/share/ca-certificates/meridian-mail-test-ca.crt
+if ! cmp -s "$tls/server.crt" /usr/local/share/ca-certificates/meridian-mail-test.crt; then
+  cp "$tls/server.crt" /usr/local/share/ca-certificates/meridian-mail-test.crt
   update-ca-certificates >/dev/null 2>&1
 fi
 

@@ -9,4 +9,6 @@ public interface ILicenseService
     Task<LicenseInfo> ActivateAsync(string licenseKey);
     Task<LicenseInfo> ValidateAsync();
     Task DeactivateAsync();
+    /// <summary>Asks for one AI call: counts it when allowed, else says why not.</summary>
+    QuotaResult TryConsumeAiCall();
 }

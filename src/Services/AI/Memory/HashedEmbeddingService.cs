@@ -30,9 +30,9 @@ public sealed partial class HashedEmbeddingService : ITextEmbeddingService
             if (value.Length == 0)
                 continue;
 
-            // The remainder is taken before Abs, keeping the bucket in 0..383 even when the hash
-            // is int.MinValue.
-            var bucket = Math.Abs(StringComparer.Ordinal.GetHashCode(value) % Dimensions);
+            // A stable hash: string hash codes change with every process, and the vectors kept on
+            // disk must still match the questions of a later run.
+            var bucket = (int)(BitConverter.ToUInt32(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(value))) % Dimensions);
             // Weight runs from 1 to 3 with length: a 6-character token adds 1.5, and anything 24
             // characters or longer adds 3.
             var weight = 1f + MathF.Min(2f, value.Length / 12f);

@@ -1,0 +1,58 @@
+using System.Collections.Specialized;
+using System.Text.Json.Nodes;
+using MeridianMail.Models;
+using MeridianMail.Services.AI;
+using MeridianMail.Services.AI.Memory;
+using MeridianMail.Services.License;
+using MeridianMail.Services.Storage;
+using MeridianMail.ViewModels;
+
+namespace MeridianMail.Tests;
+
+public class AiChatTests : AiTestEnvironment
+{
+    [Fact]
+    public async Task ChatStreamsTheReplyWithTheSemanticMatchInContextAndClearStartsANewSession()
+    {
+        var token = Guid.NewGuid().ToString("N");
+        using var db = new DatabaseService();
+        db.Initialize();
+        var embeddings = new HashedEmbeddingService();
+        var store = new VectorMemoryStore();
+        using var worker = new EmailIngestionWorker(embeddings, store);
+        worker.EnqueueSnapshot(
+        [
+            new() { Uid = 1, Subject = "Team lunch", FromName = "Dan", FromAddress = "dan@example.test", BodyText = "Lunch on Friday at noon in the canteen.", Date = DateTimeOffset.Now },
+            new() { Uid = 2, Subject = $"Kayak rental {token}", FromName = "Carol", FromAddress = "carol@example.test", BodyText = "The kayak rental at the lake costs 40 euros per day.", Date = DateTimeOffset.Now }
+        ], "INBOX", "test");
+        var question = await embeddings.CreateEmbeddingAsync("kayak rental lake price");
+        for (var i = 0; i < 100 && (await store.SearchAsync(question, 5)).Count < 2; i++)
+            await Task.Delay(50);
+
+        using var vm = new AiChatViewModel(new ClaudeAiService(new LicenseService(new SettingsService())), db, embeddings, store);
+        var firstLabel = vm.ContextLabel;
+        vm.UserInput = "   ";
+        await vm.SendMessageCommand.ExecuteAsync(null);
+        Assert.Empty(vm.Messages);
+        Assert.Equal(0, Server.RequestCount);
+
+        var updates = 0;
+        vm.Messages.CollectionChanged += (_, e) => { if (e.Action == NotifyCollectionChangedAction.Replace) updates++; };
+        vm.UserInput = "What does the kayak rental at the lake cost?";
+        await vm.SendMessageCommand.ExecuteAsync(null);
+
+        Assert.Equal(["user", "assistant"], vm.Messages.Select(m => m.Role));
+        Assert.Equal("Stand-in reply to: What does the kayak rental at the lake cost?", vm.Messages[1].Content);
+        Assert.True(updates > 1, "the reply arrives in several streamed chunks");
+        var sent = JsonNode.Parse(Server.LastRequestBody!)!;
+        Assert.True(sent["stream"]!.GetValue<bool>());
+        var system = sent["system"]!.GetValue<string>();
+        var semantic = system.IndexOf("Semantic long-term memory matches:");
+        Assert.True(semantic >= 0 && semantic < system.IndexOf(token) && system.IndexOf(token) < system.IndexOf("Team lunch"),
+            "the closest email heads the semantic matches sent as context");
+
+        vm.ClearChatCommand.Execute(null);
+        Assert.Empty(vm.Messages);
+        Assert.NotEqual(firstLabel, vm.ContextLabel);
+    }
+}

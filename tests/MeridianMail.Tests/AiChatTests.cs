@@ -55,4 +55,21 @@ public class AiChatTests : AiTestEnvironment
         Assert.Empty(vm.Messages);
         Assert.NotEqual(firstLabel, vm.ContextLabel);
     }
+
+    [Fact]
+    public async Task MemoryIsReplacedByDocumentIdAndKeptOnDisk()
+    {
+        static EmailMemoryVectorDocument Doc(string id, string subject, params float[] embedding)
+            => new() { Payload = new() { DocumentId = id, Subject = subject }, Embedding = embedding };
+        var store = new VectorMemoryStore();
+        await Task.WhenAll(
+            store.UpsertAsync(Doc("INBOX:1", "old", 1, 0)),
+            store.UpsertAsync(Doc("INBOX:2", "other", 0.6f, 0.8f)));
+        await store.UpsertAsync(Doc("INBOX:1", "new", 0, 1));
+
+        var matches = await new VectorMemoryStore().SearchAsync([0, 2], 5);
+        Assert.Equal(["new", "other"], matches.Select(m => m.Payload.Subject));
+        Assert.Equal(1.0, matches[0].Score, 6);
+        Assert.Equal(0.8, matches[1].Score, 6);
+    }
 }

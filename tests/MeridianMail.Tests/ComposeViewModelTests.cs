@@ -3,19 +3,27 @@ using MeridianMail.Models;
 using MeridianMail.Services.AI;
 using MeridianMail.Services.Auth;
 using MeridianMail.Services.Email;
+using MeridianMail.Services.License;
 using MeridianMail.Services.Storage;
 using MeridianMail.ViewModels;
 
 namespace MeridianMail.Tests;
 
 /// <summary>Jobs 11 and 12: compose, reply, forward, send, schedule, suggestions, AI draft, templates.</summary>
-public class ComposeViewModelTests : TestEnvironment
+public class ComposeViewModelTests : AiTestEnvironment
 {
-    private readonly SettingsService _settings = new();
-    private readonly DatabaseService _db = new();
+    private readonly SettingsService _settings;
+    private readonly DatabaseService _db;
     private readonly string _token = Guid.NewGuid().ToString("N");
 
-    public ComposeViewModelTests() => _db.Initialize();
+    // Built here, not in field initializers, which would run before the base class points
+    // LocalApplicationData at this test's folder.
+    public ComposeViewModelTests()
+    {
+        _settings = new SettingsService();
+        _db = new DatabaseService();
+        _db.Initialize();
+    }
 
     public override void Dispose()
     {
@@ -23,8 +31,11 @@ public class ComposeViewModelTests : TestEnvironment
         base.Dispose();
     }
 
-    private ComposeViewModel NewViewModel(IClaudeAiService? ai = null)
-        => new(new SmtpService(new GoogleOAuthStandIn()), _db, _settings, ai!) { Account = MailServer.Account("alice") };
+    private ComposeViewModel NewViewModel(bool signedIn = true)
+        => new(new SmtpService(new GoogleOAuthStandIn()), _db, _settings, new ClaudeAiService(new LicenseService(_settings)))
+        {
+            Account = signedIn ? MailServer.Account("alice") : null
+        };
 
     [Fact]
     public async Task Send_DeliversBodyAttachmentAndSavedSignatureToBob()
@@ -78,7 +89,7 @@ public class ComposeViewModelTests : TestEnvironment
 
         // The view prepares the reply before it sets Account: the saved account names the own address.
         _settings.Set("account", JsonSerializer.Serialize(MailServer.Account("alice")));
-        var replyAll = new ComposeViewModel(new SmtpService(new GoogleOAuthStandIn()), _db, _settings, null!);
+        var replyAll = NewViewModel(signedIn: false);
         replyAll.PrepareReply(new EmailMessage
         {
             Subject = "RE: Plans", FromAddress = source.FromAddress, ToAddresses = source.ToAddresses,
@@ -181,5 +192,27 @@ public class ComposeViewModelTests : TestEnvironment
         vm.SelectedTemplate = "Poem";
         vm.ApplyAdaptiveTemplateCommand.Execute(null);
         Assert.Equal("Choose Meeting Request or Introduction", vm.StatusMessage);
+    }
+
+    [Fact]
+    public async Task AiDraft_FillsBodyFromTheReply_RefusedQuotaIsShown()
+    {
+        var vm = NewViewModel();
+        vm.PrepareReply(new EmailMessage { Subject = "Lunch", FromAddress = "bob@example.test", BodyText = "Lunch on Friday?" });
+        vm.AiPrompt = $"accept politely {_token}";
+        await vm.AiGenerateDraftCommand.ExecuteAsync(null);
+
+        Assert.StartsWith($"Stand-in reply to: accept politely {_token}\n\nOn ", vm.Body);
+        Assert.EndsWith("> Lunch on Friday?", vm.Body);
+        Assert.Contains("Lunch on Friday?", Server.LastRequestBody);
+        Assert.Equal(1, Server.RequestCount);
+
+        _settings.Set("license", new LicenseInfo { FreeTrialStart = DateTimeOffset.UtcNow.AddDays(-6).ToUnixTimeMilliseconds() });
+        var refused = NewViewModel();
+        refused.AiPrompt = "anything";
+        await refused.AiGenerateDraftCommand.ExecuteAsync(null);
+        Assert.Contains("free trial has ended", refused.StatusMessage);
+        Assert.Equal("", refused.Body);
+        Assert.Equal(1, Server.RequestCount);
     }
 }

@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using MeridianMail.Helpers;
+using MeridianMail.Services;
 using MeridianMail.ViewModels;
 
 namespace MeridianMail.Views;
@@ -59,8 +60,10 @@ public partial class SettingsView : Page
     {
         if (ViewModel == null) return;
         
-        // The command flips the stored setting rather than reading the toggle's state.
+        // IsChecked is bound two-way, so StartOnLogin already holds the new state: the command
+        // stores it and the Run key follows it.
         ViewModel.ToggleStartOnLoginCommand.Execute(null);
+        StartupRegistration.Apply(ViewModel.StartOnLogin);
     }
 
     private void Button_Click(object sender, RoutedEventArgs e)

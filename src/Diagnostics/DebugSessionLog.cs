@@ -1,0 +1,12 @@
+using Serilog;
+
+namespace MeridianMail.Diagnostics;
+
+/// <summary>
+/// Debug traces of the views, written as Serilog debug lines to the program's log.
+/// </summary>
+public static class DebugSessionLog
+{
+    public static void Write(string hypothesis, string location, string message, object? data = null)
+        => Log.Debug("[{Hypothesis}] {Location}: {Message} {@Data}", hypothesis, location, message, data);
+}

@@ -31,7 +31,7 @@ public partial class InboxViewModel : ObservableObject
         ("transactions", new(@"^(billing|invoices?|payments?|receipts?|orders?)@", RegexOptions.IgnoreCase),
             new(@"\b(receipt|invoice|order|payment|purchase|refund)\b", RegexOptions.IgnoreCase)),
         ("updates", new(@"no-?reply|notifications?@|alerts?@|updates?@|mailer-daemon", RegexOptions.IgnoreCase),
-            new(@"\b(notification|alert|security alert)\b", RegexOptions.IgnoreCase)),
+            new(@"\b(notification|alert)s?\b", RegexOptions.IgnoreCase)),
     ];
 
     private readonly IImapService _imap;

@@ -114,6 +114,7 @@ public class InboxViewModelTests : TestEnvironment
         await imap.ConnectAsync(account);
         account.Password = "no-longer-valid";
         await imap.DisconnectAsync();
+        _db.Initialize();
 
         var inbox = NewInbox(imap);
         string? message = null;
@@ -254,7 +255,7 @@ public class InboxViewModelTests : TestEnvironment
         Assert.Empty(_db.GetDueSendLaters());
         var delivered = await MailServer.WaitForMessageAsync("bob", $"Later {_token}");
         Assert.NotNull(delivered);
-        Assert.Contains($"Alice {_token}", delivered.TextBody ?? delivered.HtmlBody);
+        Assert.Contains($"Alice {_token}", delivered.HtmlBody);
     }
 
     [Theory]

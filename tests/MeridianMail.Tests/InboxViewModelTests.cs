@@ -5,6 +5,7 @@ using MeridianMail.Services.AI;
 using MeridianMail.Services.AI.Memory;
 using MeridianMail.Services.Auth;
 using MeridianMail.Services.Email;
+using MeridianMail.Services.License;
 using MeridianMail.Services.Storage;
 using MeridianMail.ViewModels;
 using MimeKit;
@@ -13,9 +14,10 @@ namespace MeridianMail.Tests;
 
 /// <summary>
 /// The inbox as the program joins it: alice signed in through AccountSetupViewModel against the
-/// local servers, the real IMAP, SMTP, database, settings and memory worker.
+/// local servers, the real IMAP, SMTP, database, settings, memory worker, and ClaudeAiService
+/// against the stand-in server.
 /// </summary>
-public class InboxViewModelTests : TestEnvironment
+public class InboxViewModelTests : AiTestEnvironment
 {
     private readonly string _token = Guid.NewGuid().ToString("N");
     private readonly ImapService _imap;
@@ -31,7 +33,7 @@ public class InboxViewModelTests : TestEnvironment
         _smtp = new SmtpService(new GoogleOAuthStandIn());
         _db = new DatabaseService();
         _settings = new SettingsService();
-        _worker = new EmailIngestionWorker(new HashedEmbeddingService(), new NullStore());
+        _worker = new EmailIngestionWorker(new HashedEmbeddingService(), new VectorMemoryStore());
         _setup = new AccountSetupViewModel(_imap, _smtp, new GoogleOAuthStandIn(), _settings, _db);
     }
 
@@ -43,7 +45,7 @@ public class InboxViewModelTests : TestEnvironment
         base.Dispose();
     }
 
-    private async Task<InboxViewModel> SignInAsync(IClaudeAiService? ai = null)
+    private async Task<InboxViewModel> SignInAsync()
     {
         _setup.Email = MailServer.Address("alice");
         _setup.ImapHost = MailServer.Host;
@@ -54,14 +56,14 @@ public class InboxViewModelTests : TestEnvironment
         _setup.Password = MailServer.Password("alice");
         await _setup.ConnectCommand.ExecuteAsync(null);
         Assert.True(_setup.IsConnected, _setup.StatusMessage);
-        var inbox = NewInbox(_imap, ai);
+        var inbox = NewInbox(_imap);
         await inbox.LoadFoldersCommand.ExecuteAsync(null);
         await inbox.LoadEmailsCommand.ExecuteAsync(null);
         return inbox;
     }
 
-    private InboxViewModel NewInbox(IImapService imap, IClaudeAiService? ai = null)
-        => new(imap, _smtp, _db, _settings, ai!, _worker, _setup);
+    private InboxViewModel NewInbox(IImapService imap)
+        => new(imap, _smtp, _db, _settings, new ClaudeAiService(new LicenseService(_settings)), _worker, _setup);
 
     private Task AppendAsync(string subject, string from = "carol@example.test", string body = "Hello there")
         => MailServer.AppendAsync("alice", MailServer.Message(from, MailServer.Address("alice"), subject, body));
@@ -258,6 +260,48 @@ public class InboxViewModelTests : TestEnvironment
         Assert.Contains($"Alice {_token}", delivered.HtmlBody);
     }
 
+    [Fact]
+    public async Task AiCommands_AnswerAboutTheSelectedMessage_AutoSummaryForChosenSenders_WithinTheTrialQuota()
+    {
+        // Five of the trial's ten calls of the day already used.
+        _settings.Set("license", new LicenseInfo
+        {
+            FreeTrialStart = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
+            FreeDailyCounts = { [DateTime.UtcNow.ToString("yyyy-MM-dd")] = 5 }
+        });
+        await AppendAsync($"Plan {_token}", "carol@example.test", $"Please send the slides by Friday {_token}");
+        var inbox = await SignInAsync();
+        Assert.True(inbox.ToggleAutoSummarySender("carol@example.test"));
+
+        await inbox.SelectEmailCommand.ExecuteAsync(Mine(inbox));
+        var expected = $"Stand-in reply to: Subject: Plan {_token}";
+        Assert.StartsWith(expected, inbox.AiSummary);
+        Assert.Contains($"slides by Friday {_token}", inbox.AiSummary);
+        Assert.Contains("Summarize this email", Server.LastRequestBody);
+
+        foreach (var (run, instruction) in new (Func<Task>, string)[]
+        {
+            (() => inbox.GenerateSmartRepliesCommand.ExecuteAsync(null), "reply suggestions"),
+            (() => inbox.AnalyzeToneCommand.ExecuteAsync(null), "tone and sentiment"),
+            (() => inbox.ExtractActionsCommand.ExecuteAsync(null), "action items"),
+            (() => inbox.TranslateCommand.ExecuteAsync("French"), "into French"),
+        })
+        {
+            inbox.ClearAiResultCommand.Execute(null);
+            Assert.Equal("", inbox.AiSummary);
+            await run();
+            Assert.StartsWith(expected, inbox.AiSummary);
+            Assert.Contains(instruction, Server.LastRequestBody);
+        }
+
+        // The eleventh call of the day is refused with the quota's message and sends nothing.
+        var requests = Server.RequestCount;
+        await inbox.TranslateCommand.ExecuteAsync("German");
+        Assert.StartsWith("Daily free limit reached", inbox.AiSummary);
+        Assert.Equal(inbox.AiSummary, inbox.StatusMessage);
+        Assert.Equal(requests, Server.RequestCount);
+    }
+
     [Theory]
     [InlineData("dave@example.test", "Re: the border crossing", "primary")]
     [InlineData("no-reply@bank.test", "Your payment receipt", "transactions")]
@@ -288,11 +332,5 @@ public class InboxViewModelTests : TestEnvironment
         Assert.Equal(["Carol@Example.test"], new SettingsService().Get<List<string>>("ai.autoSummarySenders"));
         Assert.False(inbox.ToggleAutoSummarySender("carol@example.test"));
         Assert.Empty(new SettingsService().Get<List<string>>("ai.autoSummarySenders")!);
-    }
-
-    private sealed class NullStore : IVectorMemoryStore
-    {
-        public Task UpsertAsync(EmailMemoryVectorDocument document, CancellationToken ct = default) => Task.CompletedTask;
-        public Task<List<VectorSearchMatch>> SearchAsync(float[] embedding, int topK, CancellationToken ct = default) => Task.FromResult(new List<VectorSearchMatch>());
     }
 }

@@ -255,7 +255,7 @@ public partial class ComposeViewModel : ObservableObject
     }
 
     /// <summary>The body box holds plain text; SmtpService sends HTML and derives the text part from it.</summary>
-    private static string ToHtml(string text)
+    internal static string ToHtml(string text)
         => WebUtility.HtmlEncode(text).Replace("\r\n", "\n").Replace("\n", "<br>");
 
     private static string OriginalText(EmailMessage email)

@@ -392,7 +392,7 @@ public partial class InboxViewModel : ObservableObject
             if (due.Count == 0) return;
             var account = _accountSetup.TryLoadSavedAccount();
             if (account is null) return;
-            account.Signature = _settings.Get<string>("signature") ?? "";
+            account.Signature = ComposeViewModel.ToHtml(_settings.Get<string>("signature") ?? "");
             foreach (var entry in due)
             {
                 // A failed send stays queued for the next step.

@@ -20,16 +20,7 @@ public class AccountSetupTests : TestEnvironment
         _vm = new AccountSetupViewModel(new ImapService(google), new SmtpService(google), google, _settings, _db);
     }
 
-    private void FillLocalServer(string password)
-    {
-        _vm.Email = MailServer.Address("alice");
-        _vm.ImapHost = MailServer.Host;
-        _vm.ImapPort = MailServer.ImapPort;
-        _vm.SmtpHost = MailServer.Host;
-        _vm.SmtpPort = MailServer.SmtpPort;
-        _vm.UseSsl = false;
-        _vm.Password = password;
-    }
+    private void FillLocalServer(string password) => MailServer.Fill(_vm, "alice", password);
 
     [Fact]
     public async Task Connect_with_password_signs_in_and_stores_the_account_protected()

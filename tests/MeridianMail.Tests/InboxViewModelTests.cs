@@ -47,13 +47,7 @@ public class InboxViewModelTests : AiTestEnvironment
 
     private async Task<InboxViewModel> SignInAsync()
     {
-        _setup.Email = MailServer.Address("alice");
-        _setup.ImapHost = MailServer.Host;
-        _setup.ImapPort = MailServer.ImapPort;
-        _setup.SmtpHost = MailServer.Host;
-        _setup.SmtpPort = MailServer.SmtpPort;
-        _setup.UseSsl = false;
-        _setup.Password = MailServer.Password("alice");
+        MailServer.Fill(_setup, "alice", MailServer.Password("alice"));
         await _setup.ConnectCommand.ExecuteAsync(null);
         Assert.True(_setup.IsConnected, _setup.StatusMessage);
         var inbox = NewInbox(_imap);

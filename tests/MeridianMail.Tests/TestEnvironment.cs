@@ -53,31 +53,24 @@ public static class MailServer
         UseSsl = false
     };
 
+    /// <summary>The setup page filled in for the local servers: address first, then host, port and SSL.</summary>
+    public static void Fill(ViewModels.AccountSetupViewModel setup, string user, string password)
+    {
+        setup.Email = Address(user);
+        setup.ImapHost = Host;
+        setup.ImapPort = ImapPort;
+        setup.SmtpHost = Host;
+        setup.SmtpPort = SmtpPort;
+        setup.UseSsl = false;
+        setup.Password = password;
+    }
+
     public static async Task<ImapClient> ConnectAsync(string user)
     {
         var client = new ImapClient();
         await client.ConnectAsync(Host, ImapPort, MailKit.Security.SecureSocketOptions.None);
         await client.AuthenticateAsync(Address(user), Password(user));
         return client;
-    }
-
-    /// <summary>Empties every folder of the user's mailbox.</summary>
-    public static async Task ResetAsync(string user)
-    {
-        using var client = await ConnectAsync(user);
-        var folders = await client.GetFoldersAsync(client.PersonalNamespaces[0]);
-        foreach (var folder in folders.Append(client.Inbox).DistinctBy(f => f.FullName))
-        {
-            if (folder.Attributes.HasFlag(FolderAttributes.NoSelect)) continue;
-            await folder.OpenAsync(FolderAccess.ReadWrite);
-            if (folder.Count > 0)
-            {
-                await folder.AddFlagsAsync(await folder.SearchAsync(SearchQuery.All), MessageFlags.Deleted, true);
-                await folder.ExpungeAsync();
-            }
-            await folder.CloseAsync();
-        }
-        await client.DisconnectAsync(true);
     }
 
     public static async Task<UniqueId?> AppendAsync(string user, MimeMessage message, string folder = "INBOX", MessageFlags flags = MessageFlags.None)

@@ -9,7 +9,6 @@
 # Idempotent: a second run rewrites the configuration and reloads the running servers.
 set -euo pipefail
 
-
 run=/var/lib/meridian-mailserver
 tls=$run/tls
 users=(alice bob)

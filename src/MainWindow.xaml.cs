@@ -16,7 +16,15 @@ public partial class MainWindow : Window
     {
         InitializeComponent();
         _setup = App.GetService<AccountSetupViewModel>();
-        _setup.LoginSucceeded += () => MainFrame.Navigate(new InboxView());
+        var settings = App.GetService<SettingsViewModel>();
+        _setup.LoginSucceeded += () =>
+        {
+            settings.LoadAccountEmail();
+            MainFrame.Navigate(new InboxView());
+        };
+        // A sign-out empties the mailbox cache and leaves the setup page blank; SettingsView then
+        // navigates to it.
+        settings.SignedOut += _setup.ClearSignedOutAccount;
         App.GetService<InboxViewModel>().NewMailArrived += NotificationService.ShowNewEmail;
         NotificationService.Register(this);
     }

@@ -250,6 +250,21 @@ public partial class AccountSetupViewModel : ObservableObject
         StatusMessage = prepareForAutoSignIn ? "Signing you in automatically..." : string.Empty;
     }
 
+    /// <summary>
+    /// After a sign-out: the signed-out mailbox's cache is emptied and the page left blank, with no
+    /// saved session that Connect could sign in with again.
+    /// </summary>
+    public void ClearSignedOutAccount()
+    {
+        _db.ClearMailboxCache();
+        _savedAccount = null;
+        // The Email change also clears the detected hosts and the provider text.
+        Email = string.Empty;
+        Password = string.Empty;
+        ShowAdvanced = false;
+        IsConnected = false;
+    }
+
     private void ApplyDetectedSettings(string value)
     {
         if (!TryNormalizeEmail(value, out var normalizedEmail, out _))

@@ -72,9 +72,21 @@ public partial class SettingsViewModel : ObservableObject
         UpdateUsageDisplay();
         Signature = settings.Get<string>("signature") ?? "";
         StartOnLogin = settings.Get<bool>("startOnLogin");
+        LoadAccountEmail();
 
-        // Load account email
-        var accountJson = settings.Get<string>("account");
+        // License changes made elsewhere refresh the same labels as the commands do.
+        _license.LicenseChanged += info =>
+        {
+            LicenseInfo = info;
+            UpdatePlanLabels();
+            UpdateUsageDisplay();
+        };
+    }
+
+    /// <summary>Shows the saved account's address; the program calls it again after each sign-in.</summary>
+    public void LoadAccountEmail()
+    {
+        var accountJson = _settings.Get<string>("account");
         if (!string.IsNullOrWhiteSpace(accountJson))
         {
             // Malformed account JSON leaves AccountEmail empty instead of failing construction.
@@ -85,14 +97,6 @@ public partial class SettingsViewModel : ObservableObject
             }
             catch { }
         }
-
-        // License changes made elsewhere refresh the same labels as the commands do.
-        _license.LicenseChanged += info =>
-        {
-            LicenseInfo = info;
-            UpdatePlanLabels();
-            UpdateUsageDisplay();
-        };
     }
 
     private void UpdatePlanLabels()

@@ -38,10 +38,16 @@ public class SettingsTests : AiTestEnvironment
     public async Task SignatureContactsAndSignOut()
     {
         var settings = new SettingsService();
-        settings.Set("account", JsonSerializer.Serialize(MailServer.Account("alice")));
         settings.Set("draft.userProfile", new UserDraftProfile { Signature = "old" });
         using var db = new DatabaseService();
-        db.Initialize();
+        // Signed in with Google (the stand-in), whose saved session needs no password to connect.
+        Environment.SetEnvironmentVariable(GoogleOAuthStandIn.SigningKeyVariable, "meridian-google-stand-in-test-key");
+        var google = new GoogleOAuthStandIn();
+        using var imap = new ImapService(google);
+        var setup = new AccountSetupViewModel(imap, new SmtpService(google), google, settings, db);
+        setup.Email = "meridian.test@gmail.com";
+        await setup.SignInWithGoogleCommand.ExecuteAsync(null);
+        Assert.True(setup.IsConnected, setup.StatusMessage);
         var email = new EmailMessage
         {
             Uid = 7, Subject = "Plans", FromName = "Carol Jones", FromAddress = "carol@example.test", Date = DateTimeOffset.Now,
@@ -49,8 +55,8 @@ public class SettingsTests : AiTestEnvironment
         };
         db.UpsertEmail(email);
         db.UpdateEmailContent(email);
-        var vm = new SettingsViewModel(new LicenseService(settings), settings, db, new ImapService(new GoogleOAuthStandIn()));
-        Assert.Equal("alice@example.test", vm.AccountEmail);
+        var vm = new SettingsViewModel(new LicenseService(settings), settings, db, imap);
+        Assert.Equal("meridian.test@gmail.com", vm.AccountEmail);
 
         vm.Signature = "Alice\nExample Ltd";
         vm.SaveSignatureCommand.Execute(null);
@@ -66,10 +72,17 @@ public class SettingsTests : AiTestEnvironment
         vm.ToggleStartOnLoginCommand.Execute(null);
         Assert.True(settings.Get<bool>("startOnLogin"));
 
-        var signedOut = false;
-        vm.SignedOut += () => signedOut = true;
+        // Joined as MainWindow joins it.
+        vm.SignedOut += setup.ClearSignedOutAccount;
         await vm.SignOutCommand.ExecuteAsync(null);
-        Assert.True(signedOut);
         Assert.Null(new SettingsService().Get<string>("account"));
+        Assert.Equal((0, 0), (db.GetEmailCount(), db.GetAllContacts().Count));
+        Assert.Equal(("", ""), (setup.Email, setup.Password));
+
+        // The signed-out Google session is gone: the same address with no password does not connect.
+        setup.Email = "meridian.test@gmail.com";
+        await setup.ConnectCommand.ExecuteAsync(null);
+        Assert.False(setup.IsConnected);
+        Assert.Null(settings.Get<string>("account"));
     }
 }

@@ -181,7 +181,10 @@ public sealed partial class DatabaseService : IDatabaseService, IDisposable
         try
         {
             // The connection is closed first because open handles on Windows would stop the
-            // database files from being deleted below.
+            // database files from being deleted below. Clearing its pool first makes Dispose close
+            // the file instead of keeping it open in the pool, where the new connection would
+            // find the old data again.
+            SqliteConnection.ClearPool(_db);
             _db.Dispose();
         }
         catch

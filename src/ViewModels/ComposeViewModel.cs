@@ -91,6 +91,10 @@ public partial class ComposeViewModel : ObservableObject
             + (string.IsNullOrWhiteSpace(email.CcAddresses) ? "" : $"Cc: {email.CcAddresses}\n")
             + "\n" + OriginalText(email);
         Body = "\n\n" + _quotedOriginal;
+        // The original's attachments go along from where the reading pane cached them; its
+        // inline images are not attachments, and its text is quoted above.
+        foreach (var attachment in email.Attachments.Where(a => File.Exists(a.LocalPath)))
+            AddAttachment(attachment.LocalPath);
     }
 
     [RelayCommand]

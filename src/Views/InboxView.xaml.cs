@@ -1020,6 +1020,12 @@ public partial class InboxView : Page
         NavigationService.Navigate(new ComposeView("reply", ViewModel.SelectedEmail));
     }
 
+    private void ReplyAll_Click(object sender, RoutedEventArgs e)
+    {
+        if (ViewModel!.SelectedEmail is null) return;
+        NavigationService.Navigate(new ComposeView("replyall", ViewModel.SelectedEmail));
+    }
+
     private void Forward_Click(object sender, RoutedEventArgs e)
     {
         if (ViewModel!.SelectedEmail is null) return;

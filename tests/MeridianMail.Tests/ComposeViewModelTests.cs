@@ -60,7 +60,7 @@ public class ComposeViewModelTests : AiTestEnvironment
     }
 
     [Fact]
-    public async Task Reply_CarriesReSubjectAndThreadHeaders_ReplyAllDropsOwnAddress_ForwardQuotes()
+    public async Task Reply_CarriesReSubjectAndThreadHeaders_ReplyAllDropsOwnAddress_ForwardQuotesAndCarriesAttachments()
     {
         var source = new EmailMessage
         {
@@ -72,8 +72,12 @@ public class ComposeViewModelTests : AiTestEnvironment
             ToAddresses = "alice@example.test, Carol <carol@example.test>",
             CcAddresses = "Alice <ALICE@example.test>, dave@example.test",
             Date = DateTimeOffset.Now,
-            BodyText = "Shall we meet?\nThursday works."
+            BodyText = "Shall we meet?\nThursday works.",
+            Attachments = [new() { FileName = "agenda.txt", ContentType = "text/plain", Data = "1. Budget"u8.ToArray() }],
+            InlineResources = [new() { FileName = "logo.png", ContentType = "image/png", ContentId = "logo", Data = [137, 80, 78, 71] }]
         };
+        // Opened in the reading pane: the cache keeps its parts at each LocalPath.
+        _db.UpdateEmailContent(source);
         var reply = NewViewModel();
         reply.PrepareReply(source);
         Assert.Equal($"Re: Plans {_token}", reply.Subject);
@@ -106,6 +110,12 @@ public class ComposeViewModelTests : AiTestEnvironment
         Assert.Equal("", forward.To);
         Assert.Contains("From: Bob <bob@example.test>", forward.Body);
         Assert.Contains("Shall we meet?\nThursday works.", forward.Body);
+        forward.To = MailServer.Address("bob");
+        await forward.SendCommand.ExecuteAsync(null);
+        var forwarded = await MailServer.WaitForMessageAsync("bob", $"Fwd: Plans {_token}");
+        Assert.NotNull(forwarded);
+        var attachment = Assert.IsType<MimeKit.TextPart>(Assert.Single(forwarded.Attachments));
+        Assert.Equal(("agenda.txt", "1. Budget"), (attachment.FileName, attachment.Text));
     }
 
     [Fact]

@@ -116,6 +116,9 @@ public partial class InboxViewModel : ObservableObject
             {
                 email.Category = Categorize(email);
                 _db.UpsertEmail(email);
+                // The server's page has no body or snippet: a message cached with content is
+                // shown and remembered with it.
+                CopyCachedContent(email);
             }
             _ingestion.EnqueueSnapshot(page, folder, "folder-load");
             StatusMessage = $"{total} messages";
@@ -166,10 +169,7 @@ public partial class InboxViewModel : ObservableObject
         var cts = _fetchCts = new CancellationTokenSource();
         AiSummary = string.Empty;
 
-        var cached = _db.GetEmail(email.Uid, email.Folder);
-        if (cached is not null && (cached.BodyHtml.Length > 0 || cached.BodyText.Length > 0))
-            CopyContent(cached, email);
-
+        CopyCachedContent(email);
         SelectedEmail = email;
         IsLoadingEmail = true;
         try
@@ -179,6 +179,7 @@ public partial class InboxViewModel : ObservableObject
             CopyContent(full, email);
             email.IsRead = true;
             _db.UpdateEmailContent(email);
+            _ingestion.EnqueueSnapshot([email], email.Folder, "email-open");
             // EmailMessage raises no change of its own, so the reading pane is told here.
             OnPropertyChanged(nameof(SelectedEmail));
         }
@@ -471,6 +472,13 @@ public partial class InboxViewModel : ObservableObject
 
     private void RaiseReconnectRequired(Exception ex)
         => ReconnectRequired?.Invoke($"The mail server refused the saved sign-in ({ex.Message}). Please sign in again.");
+
+    private void CopyCachedContent(EmailMessage email)
+    {
+        var cached = _db.GetEmail(email.Uid, email.Folder);
+        if (cached is not null && (cached.BodyHtml.Length > 0 || cached.BodyText.Length > 0))
+            CopyContent(cached, email);
+    }
 
     private static void CopyContent(EmailMessage from, EmailMessage to)
     {

@@ -3,6 +3,8 @@ using System.Text.Json.Nodes;
 using MeridianMail.Models;
 using MeridianMail.Services.AI;
 using MeridianMail.Services.AI.Memory;
+using MeridianMail.Services.Auth;
+using MeridianMail.Services.Email;
 using MeridianMail.Services.License;
 using MeridianMail.Services.Storage;
 using MeridianMail.ViewModels;
@@ -54,6 +56,45 @@ public class AiChatTests : AiTestEnvironment
         vm.ClearChatCommand.Execute(null);
         Assert.Empty(vm.Messages);
         Assert.NotEqual(firstLabel, vm.ContextLabel);
+    }
+
+    [Fact]
+    public async Task AnOpenedMessageIsRememberedWithItsBodyAcrossAFolderReload()
+    {
+        var token = Guid.NewGuid().ToString("N");
+        var trip = $"Weekend trip {token}";
+        await MailServer.AppendAsync("alice", MailServer.Message("dora@example.test", MailServer.Address("alice"), trip, "The catamaran leaves from the north marina at nine."));
+        await MailServer.AppendAsync("alice", MailServer.Message("erik@example.test", MailServer.Address("alice"), $"Which date does suit {token}", "Friday?"));
+        using var db = new DatabaseService();
+        var settings = new SettingsService();
+        var google = new GoogleOAuthStandIn();
+        using var imap = new ImapService(google);
+        var setup = new AccountSetupViewModel(imap, new SmtpService(google), google, settings, db);
+        MailServer.Fill(setup, "alice", MailServer.Password("alice"));
+        await setup.ConnectCommand.ExecuteAsync(null);
+        var embeddings = new HashedEmbeddingService();
+        var store = new VectorMemoryStore();
+        using var worker = new EmailIngestionWorker(embeddings, store);
+        var ai = new ClaudeAiService(new LicenseService(settings));
+        var inbox = new InboxViewModel(imap, new SmtpService(google), db, settings, ai, worker, setup);
+
+        await inbox.LoadEmailsCommand.ExecuteAsync(null);
+        await inbox.SelectEmailCommand.ExecuteAsync(inbox.Emails.Single(e => e.Subject == trip));
+        await inbox.LoadEmailsCommand.ExecuteAsync(null);
+        Assert.StartsWith("The catamaran", inbox.Emails.Single(e => e.Subject == trip).PreviewText);
+
+        // The reload's batch is the last one that reaches the memory.
+        var question = await embeddings.CreateEmbeddingAsync("catamaran marina");
+        for (var i = 0; i < 100 && !(await store.SearchAsync(question, 50)).Any(m => m.Payload.Subject == trip && m.Payload.Source == "folder-load" && m.Payload.BodyText.Length > 0); i++)
+            await Task.Delay(50);
+
+        using var chat = new AiChatViewModel(ai, db, embeddings, store);
+        chat.UserInput = "Which marina does the catamaran leave from?";
+        await chat.SendMessageCommand.ExecuteAsync(null);
+        var system = JsonNode.Parse(Server.LastRequestBody!)!["system"]!.GetValue<string>();
+        var semantic = system.IndexOf("Semantic long-term memory matches:");
+        Assert.True(semantic >= 0);
+        Assert.Contains(trip, system[semantic..].Split("\n\n")[0]);
     }
 
     [Fact]

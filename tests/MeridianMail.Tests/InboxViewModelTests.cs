@@ -263,14 +263,17 @@ public class InboxViewModelTests : AiTestEnvironment
             FreeTrialStart = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
             FreeDailyCounts = { [DateTime.UtcNow.ToString("yyyy-MM-dd")] = 5 }
         });
-        await AppendAsync($"Plan {_token}", "carol@example.test", $"Please send the slides by Friday {_token}");
+        // HTML only: the text sent to Claude has neither tags nor character entities.
+        var message = MailServer.Message("carol@example.test", MailServer.Address("alice"), $"Plan {_token}", "");
+        message.Body = new TextPart("html") { Text = $"<p>Please send the slides &amp; notes by Friday {_token}</p>" };
+        await MailServer.AppendAsync("alice", message);
         var inbox = await SignInAsync();
         Assert.True(inbox.ToggleAutoSummarySender("carol@example.test"));
 
         await inbox.SelectEmailCommand.ExecuteAsync(Mine(inbox));
         var expected = $"Stand-in reply to: Subject: Plan {_token}";
         Assert.StartsWith(expected, inbox.AiSummary);
-        Assert.Contains($"slides by Friday {_token}", inbox.AiSummary);
+        Assert.Contains($"slides & notes by Friday {_token}", inbox.AiSummary);
         Assert.Contains("Summarize this email", Server.LastRequestBody);
 
         foreach (var (run, instruction) in new (Func<Task>, string)[]

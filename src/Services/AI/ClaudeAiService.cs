@@ -67,7 +67,7 @@ public sealed class ClaudeAiService : IClaudeAiService
     private Task<string> AskAboutAsync(string instruction, EmailMessage email, CancellationToken ct)
     {
         var body = !string.IsNullOrWhiteSpace(email.BodyText) ? email.BodyText
-            : !string.IsNullOrWhiteSpace(email.BodyHtml) ? Regex.Replace(email.BodyHtml, "<[^>]+>", " ")
+            : !string.IsNullOrWhiteSpace(email.BodyHtml) ? System.Net.WebUtility.HtmlDecode(Regex.Replace(email.BodyHtml, "<[^>]+>", " "))
             : email.Snippet;
         return CompleteAsync(instruction,
             $"Subject: {email.Subject}\nFrom: {email.FromName} <{email.FromAddress}>\n\n{body}", ct);

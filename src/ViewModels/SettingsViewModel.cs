@@ -89,7 +89,7 @@ public partial class SettingsViewModel : ObservableObject
         var accountJson = _settings.Get<string>("account");
         if (!string.IsNullOrWhiteSpace(accountJson))
         {
-            // Malformed account JSON leaves AccountEmail empty instead of failing construction.
+            // Malformed account JSON leaves AccountEmail as it was instead of throwing.
             try
             {
                 var acct = System.Text.Json.JsonSerializer.Deserialize<Models.EmailAccount>(accountJson);

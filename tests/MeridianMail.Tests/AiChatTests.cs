@@ -61,10 +61,17 @@ public class AiChatTests : AiTestEnvironment
     [Fact]
     public async Task AnOpenedMessageIsRememberedWithItsBodyAcrossAFolderReload()
     {
-        var token = Guid.NewGuid().ToString("N");
-        var trip = $"Weekend trip {token}";
-        await MailServer.AppendAsync("alice", MailServer.Message("dora@example.test", MailServer.Address("alice"), trip, "The catamaran leaves from the north marina at nine."));
-        await MailServer.AppendAsync("alice", MailServer.Message("erik@example.test", MailServer.Address("alice"), $"Which date does suit {token}", "Friday?"));
+        // A folder made afresh with fixed text, so that the hashed embeddings rank the same in every run.
+        const string trip = "Weekend trip";
+        using (var client = await MailServer.ConnectAsync("alice"))
+        {
+            var root = client.GetFolder(client.PersonalNamespaces[0]);
+            if ((await root.GetSubfoldersAsync()).FirstOrDefault(f => f.Name == "Trips") is { } old)
+                await old.DeleteAsync();
+            await root.CreateAsync("Trips", true);
+        }
+        await MailServer.AppendAsync("alice", MailServer.Message("dora@example.test", MailServer.Address("alice"), trip, "The catamaran leaves from the north marina at nine."), "Trips");
+        await MailServer.AppendAsync("alice", MailServer.Message("erik@example.test", MailServer.Address("alice"), "Which date suits you", "Friday?"), "Trips");
         using var db = new DatabaseService();
         var settings = new SettingsService();
         var google = new GoogleOAuthStandIn();
@@ -78,7 +85,7 @@ public class AiChatTests : AiTestEnvironment
         var ai = new ClaudeAiService(new LicenseService(settings));
         var inbox = new InboxViewModel(imap, new SmtpService(google), db, settings, ai, worker, setup);
 
-        await inbox.LoadEmailsCommand.ExecuteAsync(null);
+        await inbox.ChangeFolderCommand.ExecuteAsync("Trips");
         await inbox.SelectEmailCommand.ExecuteAsync(inbox.Emails.Single(e => e.Subject == trip));
         await inbox.LoadEmailsCommand.ExecuteAsync(null);
         Assert.StartsWith("The catamaran", inbox.Emails.Single(e => e.Subject == trip).PreviewText);

@@ -263,7 +263,8 @@ public class InboxViewModelTests : AiTestEnvironment
             FreeTrialStart = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
             FreeDailyCounts = { [DateTime.UtcNow.ToString("yyyy-MM-dd")] = 5 }
         });
-        // HTML only: the text sent to Claude has neither tags nor character entities.
+        // HTML only: the text sent to Claude, and the list's preview line, have neither tags nor
+        // character entities.
         var message = MailServer.Message("carol@example.test", MailServer.Address("alice"), $"Plan {_token}", "");
         message.Body = new TextPart("html") { Text = $"<p>Please send the slides &amp; notes by Friday {_token}</p>" };
         await MailServer.AppendAsync("alice", message);
@@ -274,6 +275,7 @@ public class InboxViewModelTests : AiTestEnvironment
         var expected = $"Stand-in reply to: Subject: Plan {_token}";
         Assert.StartsWith(expected, inbox.AiSummary);
         Assert.Contains($"slides & notes by Friday {_token}", inbox.AiSummary);
+        Assert.Equal($"Please send the slides & notes by Friday {_token}", inbox.SelectedEmail!.Snippet);
         Assert.Contains("Summarize this email", Server.LastRequestBody);
 
         foreach (var (run, instruction) in new (Func<Task>, string)[]

@@ -987,7 +987,7 @@ public sealed class ImapService : IImapService, IDisposable
 
         var source = !string.IsNullOrWhiteSpace(bodyText)
             ? bodyText
-            : Regex.Replace(bodyHtml ?? string.Empty, "<[^>]+>", " ");
+            : System.Net.WebUtility.HtmlDecode(Regex.Replace(bodyHtml ?? string.Empty, "<[^>]+>", " "));
 
         if (string.IsNullOrWhiteSpace(source))
         {

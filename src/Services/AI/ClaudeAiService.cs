@@ -66,9 +66,8 @@ public sealed class ClaudeAiService : IClaudeAiService
 
     private Task<string> AskAboutAsync(string instruction, EmailMessage email, CancellationToken ct)
     {
-        var body = !string.IsNullOrWhiteSpace(email.BodyText) ? email.BodyText
-            : !string.IsNullOrWhiteSpace(email.BodyHtml) ? System.Net.WebUtility.HtmlDecode(Regex.Replace(email.BodyHtml, "<[^>]+>", " "))
-            : email.Snippet;
+        // The same text that the assistant's memory keeps: plain text, else the HTML as text, else the snippet.
+        var body = Memory.EmailIngestionWorker.SelectBodyText(email);
         return CompleteAsync(instruction,
             $"Subject: {email.Subject}\nFrom: {email.FromName} <{email.FromAddress}>\n\n{body}", ct);
     }

@@ -276,7 +276,7 @@ public sealed partial class EmailIngestionWorker : IDisposable
             .ToList();
     }
 
-    private static string SelectBodyText(EmailMessage email)
+    internal static string SelectBodyText(EmailMessage email)
     {
         if (!string.IsNullOrWhiteSpace(email.BodyText))
             return email.BodyText;

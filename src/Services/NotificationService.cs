@@ -229,6 +229,12 @@ public static class NotificationService
         // called from any thread.
         System.Windows.Application.Current?.Dispatcher.BeginInvoke(() =>
         {
+            // Unregister may have run before the queued balloon.
+            if (_trayIcon == null)
+            {
+                return;
+            }
+
             // Visible is set again before each balloon because a hidden tray icon does not show
             // one.
             _trayIcon.Visible = true;

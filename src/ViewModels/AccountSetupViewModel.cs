@@ -433,7 +433,7 @@ public partial class AccountSetupViewModel : ObservableObject
 
         // This affects only the preview text. The transport behaviour depends on how the services
         // read UseSsl.
-        var mode = account.UseSsl ? "TLS" : "STARTTLS when available";
+        var mode = account.UseSsl ? "TLS" : "STARTTLS";
         return $"IMAP {account.ImapHost}:{account.ImapPort} · SMTP {account.SmtpHost}:{account.SmtpPort} · {mode}";
     }
 

@@ -106,6 +106,7 @@ namespace MeridianMail.ViewModels
             };
             Messages.Add(userMessage);
             _sessionState.Append(userMessage);
+            var sessionId = _sessionState.SessionId;
             // The input box is cleared before streaming so the next question can be typed while
             // the answer arrives.
             UserInput = string.Empty;
@@ -151,8 +152,12 @@ namespace MeridianMail.ViewModels
                 }
 
                 // Only a fully streamed answer enters session memory; a failed or partial answer
-                // stays out of later history.
-                _sessionState.Append(assistantMessage);
+                // stays out of later history, and so does an answer whose session was cleared or
+                // closed while it streamed.
+                if (_sessionState.SessionId == sessionId)
+                {
+                    _sessionState.Append(assistantMessage);
+                }
             }
             catch (Exception ex)
             {

@@ -281,7 +281,6 @@ public partial class InboxViewModel : ObservableObject
     private void SnoozeEmail((EmailMessage Email, TimeSpan Duration) target)
     {
         var (email, duration) = target;
-        // Local time, as DatabaseService compares wake-up times with DateTimeOffset.Now.
         var wakeUp = DateTimeOffset.Now + duration;
         _db.AddSnooze(new SnoozeEntry { EmailUid = email.Uid, Folder = email.Folder, WakeUpTime = wakeUp });
         _snoozed.Add((email.Uid, email.Folder));
@@ -371,7 +370,7 @@ public partial class InboxViewModel : ObservableObject
             var due = _db.GetDueSnoozes();
             foreach (var entry in due)
             {
-                _db.RemoveSnooze(entry.EmailUid);
+                _db.RemoveSnooze(entry.EmailUid, entry.Folder);
                 _snoozed.Remove((entry.EmailUid, entry.Folder));
             }
             if (due.Any(e => e.Folder == CurrentFolder))

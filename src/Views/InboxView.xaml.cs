@@ -31,10 +31,20 @@ public partial class InboxView : Page
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
         "MeridianDesktop",
         "Attachments");
-    private static readonly Regex CidReferenceRegex = new(@"cid:(?:%3C|<)?(?<cid>[^\s'""<>\)]+)(?:%3E|>)?", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+    private static readonly Regex CidReferenceRegex = new(@"cid:(?:%3C|<)?(?<cid>[^\s'""<>\)]+?)(?:%3E|>)?(?=[\s'""<>\)]|$)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
     private static readonly Regex ScriptTagRegex = new(@"<script\b[^>]*>.*?</script>", RegexOptions.IgnoreCase | RegexOptions.Singleline | RegexOptions.Compiled);
     private static readonly Regex StyleAttributeRegex = new(@"style\s*=\s*(?<quote>[""'])(?<style>.*?)\k<quote>", RegexOptions.IgnoreCase | RegexOptions.Singleline | RegexOptions.Compiled);
+    // A semicolon ends a declaration unless it ends a character entity (&quot;) or sits inside
+    // parentheses, as in url(data:image/png;base64,...).
+    private static readonly Regex StyleDeclarationSeparatorRegex = new(@"(?<!&#?\w+);(?![^(]*\))", RegexOptions.Compiled);
     private static readonly Regex ColorTokenRegex = new(@"(?<color>#(?:[0-9a-fA-F]{3}|[0-9a-fA-F]{6}|[0-9a-fA-F]{8})\b|rgba?\([^\)]*\)|\b[a-zA-Z]+\b)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+    // Files that Windows runs rather than opens; an attachment's name is chosen by its sender.
+    private static readonly HashSet<string> ExecutableExtensions = new(StringComparer.OrdinalIgnoreCase)
+    {
+        ".exe", ".com", ".scr", ".pif", ".bat", ".cmd", ".msi", ".msp", ".cpl", ".hta", ".jar", ".js", ".jse",
+        ".vbs", ".vbe", ".wsf", ".wsh", ".ps1", ".psm1", ".reg", ".lnk", ".url", ".scf", ".inf", ".msc",
+        ".application", ".appref-ms"
+    };
     private AiChatViewModel? _aiChatViewModel;
 
     public InboxViewModel? ViewModel { get; private set; }
@@ -97,6 +107,17 @@ public partial class InboxView : Page
         // to touch EmailWebView until this flag is true.
         _inboxSurfaceActive = true;
         DebugSessionLog.Write("H6", "InboxView.Page_Loaded", "entry", new { hash = GetHashCode() });
+        // Unloaded detaches these handlers, so a page loaded again hooks them anew; removing
+        // first keeps a single hook on the first load, when the constructor has hooked them.
+        ViewModel.PropertyChanged -= OnViewModelPropertyChanged;
+        ViewModel.PropertyChanged += OnViewModelPropertyChanged;
+        ViewModel.ReconnectRequired -= OnReconnectRequired;
+        ViewModel.ReconnectRequired += OnReconnectRequired;
+        if (_aiChatViewModel is not null)
+        {
+            _aiChatViewModel.Messages.CollectionChanged -= AiMessages_CollectionChanged;
+            _aiChatViewModel.Messages.CollectionChanged += AiMessages_CollectionChanged;
+        }
 
         await InitializeWebViewAsync();
         if (!_inboxSurfaceActive) return;
@@ -170,6 +191,9 @@ public partial class InboxView : Page
     /// </summary>
     private async Task InitializeWebViewAsync()
     {
+        // A page loaded again keeps its initialized WebView and the handlers attached below.
+        if (_webViewReady) return;
+
         try
         {
             // Set before EnsureCoreWebView2Async so that the first paint already uses a dark
@@ -572,7 +596,7 @@ public partial class InboxView : Page
             return string.Empty;
         }
 
-        var declarations = styleText.Split(';', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries);
+        var declarations = StyleDeclarationSeparatorRegex.Split(styleText).Select(d => d.Trim()).Where(d => d.Length > 0).ToArray();
         if (declarations.Length == 0)
         {
             return string.Empty;
@@ -731,8 +755,8 @@ public partial class InboxView : Page
 
     /// <summary>
     /// Accepts 3, 6 or 8 hex digits. "#abc" expands each digit, giving AA BB CC. In the 8-digit
-    /// form the first pair is read as alpha: "#80FFFFFF" gives alpha about 0.5, then white. Any
-    /// other length returns false.
+    /// form the last pair is read as alpha, as CSS does: "#FFFFFF80" gives white with alpha about
+    /// 0.5. Any other length returns false.
     /// </summary>
     private static bool TryParseHexColor(string token, out byte red, out byte green, out byte blue, out double alpha)
     {
@@ -754,21 +778,19 @@ public partial class InboxView : Page
 
         if (hex.Length == 6 || hex.Length == 8)
         {
-            var offset = 0;
             if (hex.Length == 8)
             {
-                if (!byte.TryParse(hex.Substring(0, 2), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out var a))
+                if (!byte.TryParse(hex.Substring(6, 2), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out var a))
                 {
                     return false;
                 }
 
                 alpha = a / 255.0;
-                offset = 2;
             }
 
-            if (!byte.TryParse(hex.Substring(offset, 2), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out red) ||
-                !byte.TryParse(hex.Substring(offset + 2, 2), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out green) ||
-                !byte.TryParse(hex.Substring(offset + 4, 2), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out blue))
+            if (!byte.TryParse(hex.Substring(0, 2), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out red) ||
+                !byte.TryParse(hex.Substring(2, 2), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out green) ||
+                !byte.TryParse(hex.Substring(4, 2), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out blue))
             {
                 return false;
             }
@@ -1337,6 +1359,13 @@ public partial class InboxView : Page
 
     private void OpenPath(string path)
     {
+        if (ExecutableExtensions.Contains(Path.GetExtension(path)) &&
+            MessageBox.Show($"{Path.GetFileName(path)} can run a program on this computer. Open it only if you trust the sender.\n\nOpen it anyway?",
+                "Open Attachment", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
+        {
+            return;
+        }
+
         try
         {
             Process.Start(new ProcessStartInfo
@@ -1673,6 +1702,10 @@ public partial class InboxView : Page
         {
             ViewModel.StatusMessage = _searchStatusSnapshot;
         }
+
+        // The folder may have changed or received mail while the panel was open, so the current
+        // folder is then reloaded in place of the captured list.
+        _ = ViewModel.LoadEmailsCommand.ExecuteAsync(null);
     }
 
     /// <summary>

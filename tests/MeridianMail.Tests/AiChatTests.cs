@@ -39,7 +39,17 @@ public class AiChatTests : AiTestEnvironment
         Assert.Equal(0, Server.RequestCount);
 
         var updates = 0;
-        vm.Messages.CollectionChanged += (_, e) => { if (e.Action == NotifyCollectionChangedAction.Replace) updates++; };
+        var clearMidStream = false;
+        vm.Messages.CollectionChanged += (_, e) =>
+        {
+            if (e.Action == NotifyCollectionChangedAction.Replace) updates++;
+            // Clear clicked once the answer has started.
+            if (clearMidStream && e.NewItems?[0] is AiChatMessage { Role: "assistant" })
+            {
+                clearMidStream = false;
+                vm.ClearChatCommand.Execute(null);
+            }
+        };
         vm.UserInput = "What does the kayak rental at the lake cost?";
         await vm.SendMessageCommand.ExecuteAsync(null);
 
@@ -56,6 +66,49 @@ public class AiChatTests : AiTestEnvironment
         vm.ClearChatCommand.Execute(null);
         Assert.Empty(vm.Messages);
         Assert.NotEqual(firstLabel, vm.ContextLabel);
+
+        // An answer still streaming when the chat is cleared stays out of the new session's history.
+        clearMidStream = true;
+        vm.UserInput = "Where is the lake?";
+        await vm.SendMessageCommand.ExecuteAsync(null);
+        vm.UserInput = "And the price?";
+        await vm.SendMessageCommand.ExecuteAsync(null);
+        Assert.Single(JsonNode.Parse(Server.LastRequestBody!)!["messages"]!.AsArray());
+    }
+
+    [Fact]
+    public async Task EveryBatchKeepsASafePointThroughAFullQueueAndAStopAndIsRecoveredPastABrokenOne()
+    {
+        var safePoints = Path.Combine(DataHome, "MeridianMail", "memory-safe-point");
+        var store = new VectorMemoryStore();
+        var worker = new EmailIngestionWorker(new HeldEmbeddingService(), store);
+        for (uint uid = 1; uid <= 40; uid++)
+            worker.EnqueueSnapshot([new() { Uid = uid, Subject = $"Note {uid}", FromAddress = "dan@example.test", BodyText = "Notes." }], "INBOX", "test");
+        // Two batches are held by the consumers and 32 wait in the queue; the rest go to disk.
+        for (var i = 0; i < 100 && Directory.GetFiles(safePoints).Length < 8; i++)
+            await Task.Delay(50);
+        worker.Dispose();
+        Assert.Equal(40, Directory.GetFiles(safePoints).Length);
+
+        File.WriteAllText(Path.Combine(safePoints, "broken.json"), "{\"batchId\":\"broken\",\"emails\":[");
+        // A start queues at most 32 recovered batches; the next start takes the rest.
+        for (var start = 0; start < 2; start++)
+        {
+            using var restarted = new EmailIngestionWorker(new HashedEmbeddingService(), store);
+            for (var i = 0; i < 100 && (await store.SearchAsync(new float[384], 50)).Count < (start == 0 ? 32 : 40); i++)
+                await Task.Delay(50);
+        }
+        Assert.Equal(40, (await store.SearchAsync(new float[384], 50)).Count);
+    }
+
+    /// <summary>Embeds nothing until cancelled, so that batches pile up in the queue.</summary>
+    private sealed class HeldEmbeddingService : ITextEmbeddingService
+    {
+        public async ValueTask<float[]> CreateEmbeddingAsync(string text, CancellationToken ct = default)
+        {
+            await Task.Delay(Timeout.Infinite, ct);
+            return [];
+        }
     }
 
     [Fact]

@@ -32,6 +32,34 @@ public class DatabaseServiceTests : TestEnvironment
     }
 
     [Fact]
+    public void A_folder_lists_mail_newest_first_whatever_the_senders_time_zones()
+    {
+        var early = Email(1, "Early");
+        early.Date = new DateTimeOffset(2026, 3, 2, 10, 0, 0, TimeSpan.FromHours(2));
+        var late = Email(2, "Late");
+        late.Date = new DateTimeOffset(2026, 3, 2, 9, 0, 0, TimeSpan.Zero);
+        _db.UpsertEmail(early);
+        _db.UpsertEmail(late);
+
+        Assert.Equal(["Late", "Early"], _db.GetEmailsByFolder("INBOX").Select(e => e.Subject));
+    }
+
+    [Fact]
+    public void A_corrupt_database_file_is_replaced_by_a_working_one()
+    {
+        // Another data folder, so that no connection to the file is open or pooled yet.
+        var home = Path.Combine(DataHome, "corrupt");
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
+        Directory.CreateDirectory(Path.Combine(home, "MeridianMail"));
+        File.WriteAllText(Path.Combine(home, "MeridianMail", "meridian.db"), new string('x', 4096));
+
+        using var db = new DatabaseService();
+        db.Initialize();
+        db.UpsertEmail(Email(1, "After recovery"));
+        Assert.Equal("After recovery", db.GetEmail(1, "INBOX")!.Subject);
+    }
+
+    [Fact]
     public void Full_text_search_drops_stop_words_and_matches_prefixes()
     {
         _db.UpdateEmailContent(Email(1, "Quarterly budget review", "Numbers attached"));
@@ -67,7 +95,7 @@ public class DatabaseServiceTests : TestEnvironment
         Assert.Equal("Due", due.Subject);
         Assert.Equal(["/tmp/a.txt", "/tmp/b.txt"], due.AttachmentPaths);
 
-        _db.RemoveSnooze(7);
+        _db.RemoveSnooze(7, "INBOX");
         _db.RemoveSendLater(due.Id);
         Assert.Empty(_db.GetDueSnoozes());
         Assert.Empty(_db.GetDueSendLaters());

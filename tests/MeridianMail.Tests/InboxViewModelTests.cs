@@ -83,6 +83,9 @@ public class InboxViewModelTests : AiTestEnvironment
 
         var inbox = await SignInAsync();
         Assert.Contains(inbox.Folders, f => f.FolderType == MailFolderType.Trash);
+        // The page after the last one is empty, not the oldest message again.
+        var (_, total) = await _imap.FetchEmailsAsync("INBOX", 1);
+        Assert.Empty((await _imap.FetchEmailsAsync("INBOX", 2, total)).messages);
         Assert.Equal("primary", Mine(inbox, "Lunch").Category);
         Assert.Equal("updates", Mine(inbox, "account").Category);
         Assert.Equal("transactions", Mine(inbox, "Receipt").Category);

@@ -42,7 +42,7 @@ public sealed class ImapService : IImapService, IDisposable
             var profile = EmailProviderProfile.FromEmail(account.Email);
             var secret = profile.NormalizeSecret(account.Password);
             var useGoogleOAuth = account.UsesGoogleOAuth;
-            var secure = account.UseSsl ? SecureSocketOptions.SslOnConnect : SecureSocketOptions.StartTlsWhenAvailable;
+            var secure = account.UseSsl ? SecureSocketOptions.SslOnConnect : SecureSocketOptions.StartTls;
 
             Exception? lastError = null;
 
@@ -239,21 +239,20 @@ public sealed class ImapService : IImapService, IDisposable
             await imapFolder.OpenAsync(FolderAccess.ReadOnly, ct);
             var total = imapFolder.Count;
 
-            // An empty folder returns before the range math. Otherwise total - page*pageSize would
-            // produce a 0..0 range that fetches nothing useful.
-            if (total == 0)
+            // An empty folder, or a page past the last one, returns before the range math.
+            // Otherwise both bounds would clamp to 0 and fetch the oldest message again.
+            if (total == 0 || (page - 1) * pageSize >= total)
             {
                 await imapFolder.CloseAsync(false, ct);
-                return (new List<EmailMessage>(), 0);
+                return (new List<EmailMessage>(), total);
             }
 
             // Page is 1-based and counts back from the newest sequence number. For example, with
             // total=120 and pageSize=50, page 1 is 70..119, page 2 is 20..69, and page 3 is 0..19.
-            // Clamping at 0 keeps a page past the end from going negative.
+            // Clamping at 0 keeps the last page from going negative.
             var start = Math.Max(0, total - (page * pageSize));
             var end   = Math.Max(0, total - ((page - 1) * pageSize) - 1);
-            // If both bounds clamp to 0 they are already ordered. The swap only guards against
-            // start > end, so the fetch range is always low-to-high.
+            // The swap only guards against start > end, so the fetch range is always low-to-high.
             if (start > end) (start, end) = (end, start);
 
             // Fetch summaries — envelope, flags, internal date and UID; body structure only when requested.

@@ -232,14 +232,14 @@ public sealed class SmtpService : ISmtpService
     }
 
     /// <summary>
-    /// Port 465 expects TLS from the first byte; other ports with SSL on must upgrade via STARTTLS
-    /// or fail. With SSL off, STARTTLS is used only if the server offers it.
+    /// Port 465 expects TLS from the first byte; other ports, and every port with SSL off, must
+    /// upgrade via STARTTLS or fail, so the password never goes out in plain text.
     /// </summary>
     private static SecureSocketOptions GetSecureSocketOptions(EmailAccount account)
     {
         if (!account.UseSsl)
         {
-            return SecureSocketOptions.StartTlsWhenAvailable;
+            return SecureSocketOptions.StartTls;
         }
 
         return account.SmtpPort == 465

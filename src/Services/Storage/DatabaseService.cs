@@ -64,6 +64,9 @@ public sealed partial class DatabaseService : IDatabaseService, IDisposable
                                         || ex.SqliteErrorCode == 26 /* SQLITE_NOTADB */)
         {
             Log.Warning("Database corrupted — deleting and recreating: {Error}", ex.Message);
+            // Without clearing the pool, Dispose would keep the corrupt file open in the pool and
+            // the fresh connection below would reuse it.
+            SqliteConnection.ClearPool(conn);
             conn.Dispose();
             // The -wal and -shm side files are removed with the main file. If they stayed, SQLite
             // could pair them with the new empty database. Each delete is best-effort, so a locked
@@ -304,9 +307,9 @@ public sealed partial class DatabaseService : IDatabaseService, IDisposable
         cmd.Parameters.AddWithValue("$to", email.ToAddresses);
         cmd.Parameters.AddWithValue("$cc", email.CcAddresses);
         cmd.Parameters.AddWithValue("$bcc", email.BccAddresses);
-        // Dates are stored as round-trip "o" strings. Ordering by date is a text comparison, so it
-        // matches time order only when the offsets are the same.
-        cmd.Parameters.AddWithValue("$date", email.Date.ToString("o"));
+        // Dates are stored as round-trip "o" strings in UTC. Ordering by date is a text comparison,
+        // which matches time order because every stored date has the same offset.
+        cmd.Parameters.AddWithValue("$date", email.Date.ToUniversalTime().ToString("o"));
         cmd.Parameters.AddWithValue("$snippet", email.Snippet);
         cmd.Parameters.AddWithValue("$read", email.IsRead ? 1 : 0);
         cmd.Parameters.AddWithValue("$starred", email.IsStarred ? 1 : 0);
@@ -794,7 +797,7 @@ public sealed partial class DatabaseService : IDatabaseService, IDisposable
             """;
         cmd.Parameters.AddWithValue("$uid", (long)entry.EmailUid);
         cmd.Parameters.AddWithValue("$folder", entry.Folder);
-        cmd.Parameters.AddWithValue("$time", entry.WakeUpTime.ToString("o"));
+        cmd.Parameters.AddWithValue("$time", entry.WakeUpTime.ToUniversalTime().ToString("o"));
         cmd.ExecuteNonQuery();
     }
 
@@ -802,9 +805,8 @@ public sealed partial class DatabaseService : IDatabaseService, IDisposable
     {
         using var cmd = _db.CreateCommand();
         cmd.CommandText = "SELECT * FROM snoozes WHERE wake_up_time <= $now;";
-        // The comparison is between strings, so it holds only when stored times use the same local
-        // offset as now.
-        cmd.Parameters.AddWithValue("$now", DateTimeOffset.Now.ToString("o"));
+        // The comparison is between strings, so stored times and now are both in UTC.
+        cmd.Parameters.AddWithValue("$now", DateTimeOffset.UtcNow.ToString("o"));
         var list = new List<SnoozeEntry>();
         using var reader = cmd.ExecuteReader();
         while (reader.Read())
@@ -819,12 +821,13 @@ public sealed partial class DatabaseService : IDatabaseService, IDisposable
         return list;
     }
 
-    public void RemoveSnooze(uint emailUid)
+    public void RemoveSnooze(uint emailUid, string folder)
     {
         using var cmd = _db.CreateCommand();
-        // Removes the snooze by UID in every folder, because the table key also includes folder.
-        cmd.CommandText = "DELETE FROM snoozes WHERE email_uid=$uid;";
+        // UIDs are unique only within a folder, so the folder is part of the key.
+        cmd.CommandText = "DELETE FROM snoozes WHERE email_uid=$uid AND folder=$folder;";
         cmd.Parameters.AddWithValue("$uid", (long)emailUid);
+        cmd.Parameters.AddWithValue("$folder", folder);
         cmd.ExecuteNonQuery();
     }
 
@@ -844,7 +847,7 @@ public sealed partial class DatabaseService : IDatabaseService, IDisposable
         cmd.Parameters.AddWithValue("$bcc", entry.Bcc ?? (object)DBNull.Value);
         cmd.Parameters.AddWithValue("$subject", entry.Subject);
         cmd.Parameters.AddWithValue("$body", entry.Body);
-        cmd.Parameters.AddWithValue("$time", entry.ScheduledTime.ToString("o"));
+        cmd.Parameters.AddWithValue("$time", entry.ScheduledTime.ToUniversalTime().ToString("o"));
         // Paths are joined with "|". A path that contains "|" would be split apart when read back.
         cmd.Parameters.AddWithValue("$paths", string.Join("|", entry.AttachmentPaths));
         cmd.ExecuteNonQuery();
@@ -854,7 +857,7 @@ public sealed partial class DatabaseService : IDatabaseService, IDisposable
     {
         using var cmd = _db.CreateCommand();
         cmd.CommandText = "SELECT * FROM send_later WHERE scheduled_time <= $now;";
-        cmd.Parameters.AddWithValue("$now", DateTimeOffset.Now.ToString("o"));
+        cmd.Parameters.AddWithValue("$now", DateTimeOffset.UtcNow.ToString("o"));
         var list = new List<SendLaterEntry>();
         using var reader = cmd.ExecuteReader();
         while (reader.Read())

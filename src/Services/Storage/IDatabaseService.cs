@@ -26,7 +26,7 @@ public interface IDatabaseService
     void BuildContactsFromEmails();
     void AddSnooze(SnoozeEntry entry);
     List<SnoozeEntry> GetDueSnoozes();
-    void RemoveSnooze(uint emailUid);
+    void RemoveSnooze(uint emailUid, string folder);
     void AddSendLater(SendLaterEntry entry);
     List<SendLaterEntry> GetDueSendLaters();
     void RemoveSendLater(int id);

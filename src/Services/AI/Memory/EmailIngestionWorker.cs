@@ -12,8 +12,8 @@ namespace MeridianMail.Services.AI.Memory;
 public sealed partial class EmailIngestionWorker : IDisposable
 {
     /// <summary>
-    /// Bounded to 32 batches with DropOldest, so a write normally succeeds by evicting the oldest
-    /// queued batch rather than failing.
+    /// Bounded to 32 batches. A write to a full queue fails, and EnqueueSnapshot then persists the
+    /// batch to a safe point file instead.
     /// </summary>
     private readonly System.Threading.Channels.Channel<EmailIngestionBatch> _queue;
     private readonly ITextEmbeddingService _embeddingService;
@@ -37,13 +37,13 @@ public sealed partial class EmailIngestionWorker : IDisposable
         _safePointDirectory = Path.Combine(appDir, "MeridianMail", "memory-safe-point");
         Directory.CreateDirectory(_safePointDirectory);
 
-        // DropOldest means TryWrite rarely returns false; an evicted batch survives only if a
-        // consumer has already written its safe point file.
+        // With Wait, TryWrite returns false on a full queue instead of evicting a queued batch that
+        // has no safe point file yet.
         _queue = System.Threading.Channels.Channel.CreateBounded<EmailIngestionBatch>(new BoundedChannelOptions(32)
         {
             SingleReader = false,
             SingleWriter = false,
-            FullMode = BoundedChannelFullMode.DropOldest
+            FullMode = BoundedChannelFullMode.Wait
         });
 
         // Two consumers read the same channel, so batches may be processed out of order and
@@ -106,8 +106,9 @@ public sealed partial class EmailIngestionWorker : IDisposable
                 try
                 {
                     // The safe point is written before processing, so a crash mid-batch leaves a
-                    // file that startup recovery re-queues.
-                    await PersistSafePointAsync(batch, ct);
+                    // file that startup recovery re-queues. It is written whole even during
+                    // shutdown, since a cancelled write would leave a truncated file.
+                    await PersistSafePointAsync(batch, CancellationToken.None);
                     await ProcessBatchAsync(batch, ct);
                     // Reached only on success; a failed batch keeps its file and is retried only
                     // at the next startup.
@@ -152,18 +153,27 @@ public sealed partial class EmailIngestionWorker : IDisposable
     {
         try
         {
-            // Files are read one at a time; one unreadable or malformed file throws and stops
-            // recovery of all the rest.
+            // Files are read one at a time; an unreadable or malformed file is skipped, so the
+            // rest are still recovered.
             foreach (var file in Directory.EnumerateFiles(_safePointDirectory, "*.json", SearchOption.TopDirectoryOnly))
             {
                 ct.ThrowIfCancellationRequested();
-                await using var stream = File.OpenRead(file);
-                var batch = await JsonSerializer.DeserializeAsync<EmailIngestionBatch>(stream, _jsonOptions, ct);
+                EmailIngestionBatch? batch;
+                try
+                {
+                    await using var stream = File.OpenRead(file);
+                    batch = await JsonSerializer.DeserializeAsync<EmailIngestionBatch>(stream, _jsonOptions, ct);
+                }
+                catch (Exception ex) when (ex is JsonException or IOException)
+                {
+                    Serilog.Log.Warning(ex, "Skipping unreadable email ingestion safe point {Path}", file);
+                    continue;
+                }
 
                 if (batch != null)
                 {
-                    // TryWrite may evict an older queued batch under DropOldest; the evicted
-                    // batch's own file stays on disk.
+                    // TryWrite fails on a full queue; the batch's file then stays on disk for the
+                    // next start.
                     _queue.Writer.TryWrite(batch);
                 }
             }
@@ -358,8 +368,8 @@ public sealed partial class EmailIngestionWorker : IDisposable
 
         _disposed = true;
 
-        // Cancelling first makes consumers drop batches still queued; their safe point files are
-        // kept only for batches already taken from the queue.
+        // Cancelling first stops the consumers; batches they have taken keep their safe point
+        // files, and batches still queued are persisted below.
         _shutdown.Cancel();
         _queue.Writer.TryComplete();
 
@@ -373,6 +383,10 @@ public sealed partial class EmailIngestionWorker : IDisposable
         {
             Serilog.Log.Debug(ex, "Email ingestion worker shutdown completed with pending work");
         }
+
+        // Written synchronously, so Dispose on the UI thread cannot wait on its own continuations.
+        while (_queue.Reader.TryRead(out var batch))
+            File.WriteAllText(GetSafePointPath(batch.BatchId), JsonSerializer.Serialize(batch, _jsonOptions));
 
         _shutdown.Dispose();
     }

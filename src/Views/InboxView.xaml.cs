@@ -1565,7 +1565,7 @@ public partial class InboxView : Page
 
     /// <summary>
     /// Live search while the panel is open. An empty or whitespace query restores the list captured
-    /// when the panel opened instead of searching. Any other text restarts the debounce, so typing
+    /// when the panel opened, and reloads the folder, instead of searching. Any other text restarts the debounce, so typing
     /// "inv" fires one search about 220 ms after the last key, not three.
     /// </summary>
     private void TextBox_TextChanged(object sender, TextChangedEventArgs e)
@@ -1673,7 +1673,8 @@ public partial class InboxView : Page
 
     /// <summary>
     /// Copies the current list and status before search replaces ViewModel.Emails.
-    /// RestoreSearchSnapshot can then bring back the pre-search view without reloading the folder.
+    /// RestoreSearchSnapshot can then bring back the pre-search view at once, until the folder
+    /// has reloaded.
     /// </summary>
     private void CaptureSearchSnapshot()
     {

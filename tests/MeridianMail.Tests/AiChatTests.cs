@@ -43,7 +43,7 @@ public class AiChatTests : AiTestEnvironment
         vm.Messages.CollectionChanged += (_, e) =>
         {
             if (e.Action == NotifyCollectionChangedAction.Replace) updates++;
-            // Clear clicked once the answer has started.
+            // Clear clicked once the answer's placeholder is shown, before its text has arrived.
             if (clearMidStream && e.NewItems?[0] is AiChatMessage { Role: "assistant" })
             {
                 clearMidStream = false;

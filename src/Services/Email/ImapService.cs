@@ -188,8 +188,8 @@ public sealed class ImapService : IImapService, IDisposable
                     // the namespace root are not returned.
                     if (!folder.Attributes.HasFlag(FolderAttributes.HasNoChildren))
                     {
-                        var subFolders2 = await folder.GetSubfoldersAsync(false, ct);
-                        foreach (var sub in subFolders2)
+                        var nestedFolders = await folder.GetSubfoldersAsync(false, ct);
+                        foreach (var sub in nestedFolders)
                         {
                             var subMf = new MailFolder
                             {
@@ -415,7 +415,7 @@ public sealed class ImapService : IImapService, IDisposable
                 : await _client!.GetFolderAsync(folder, ct);
 
             await imapFolder.OpenAsync(FolderAccess.ReadWrite, ct);
-            var uid2 = new UniqueId(uid);
+            var uniqueId = new UniqueId(uid);
             var messageFlag = flag.ToLowerInvariant() switch
             {
                 "seen" or "read" => MessageFlags.Seen,
@@ -426,9 +426,9 @@ public sealed class ImapService : IImapService, IDisposable
             if (messageFlag != MessageFlags.None)
             {
                 if (value)
-                    await imapFolder.AddFlagsAsync(uid2, messageFlag, true, ct);
+                    await imapFolder.AddFlagsAsync(uniqueId, messageFlag, true, ct);
                 else
-                    await imapFolder.RemoveFlagsAsync(uid2, messageFlag, true, ct);
+                    await imapFolder.RemoveFlagsAsync(uniqueId, messageFlag, true, ct);
             }
 
             await imapFolder.CloseAsync(false, ct);
@@ -474,9 +474,9 @@ public sealed class ImapService : IImapService, IDisposable
                 : await _client!.GetFolderAsync(folder, ct);
 
             await imapFolder.OpenAsync(FolderAccess.ReadWrite, ct);
-            var uid2 = new UniqueId(uid);
+            var uniqueId = new UniqueId(uid);
             // Expunge removes every message marked \Deleted in the folder, not only this UID.
-            await imapFolder.AddFlagsAsync(uid2, MessageFlags.Deleted, true, ct);
+            await imapFolder.AddFlagsAsync(uniqueId, MessageFlags.Deleted, true, ct);
             await imapFolder.ExpungeAsync(ct);
             await imapFolder.CloseAsync(false, ct);
         }

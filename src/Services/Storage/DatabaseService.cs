@@ -47,10 +47,10 @@ public sealed partial class DatabaseService : IDatabaseService, IDisposable
             checkCmd.CommandText = "PRAGMA quick_check;";
             var result = checkCmd.ExecuteScalar()?.ToString();
             // quick_check returns the single row "ok" when healthy. Any other text is turned into
-            // error code 11 so the corrupt-file branch below handles it the same way as a real
-            // SQLITE_CORRUPT.
+            // SQLITE_CORRUPT so the corrupt-file branch below handles it the same way as a real
+            // one.
             if (result != "ok")
-                throw new SqliteException("Database integrity check failed", 11);
+                throw new SqliteException("Database integrity check failed", SQLitePCL.raw.SQLITE_CORRUPT);
 
             // Database is healthy — optimize for performance
             using var pragmaCmd = conn.CreateCommand();
@@ -60,8 +60,8 @@ public sealed partial class DatabaseService : IDatabaseService, IDisposable
             pragmaCmd.ExecuteNonQuery();
             return conn;
         }
-        catch (SqliteException ex) when (ex.SqliteErrorCode == 11 /* SQLITE_CORRUPT */
-                                        || ex.SqliteErrorCode == 26 /* SQLITE_NOTADB */)
+        catch (SqliteException ex) when (ex.SqliteErrorCode == SQLitePCL.raw.SQLITE_CORRUPT
+                                        || ex.SqliteErrorCode == SQLitePCL.raw.SQLITE_NOTADB)
         {
             Log.Warning("Database corrupted — deleting and recreating: {Error}", ex.Message);
             // Without clearing the pool, Dispose would keep the corrupt file open in the pool and
@@ -241,11 +241,11 @@ public sealed partial class DatabaseService : IDatabaseService, IDisposable
     {
         try
         {
-            using var checkCmd = _db.CreateCommand();
+            using var dropCmd = _db.CreateCommand();
             // Drops and recreates instead of CREATE IF NOT EXISTS, so any stale or mismatched
             // index is replaced. Its rowids always come from the current emails rows.
-            checkCmd.CommandText = "DROP TABLE IF EXISTS emails_fts;";
-            checkCmd.ExecuteNonQuery();
+            dropCmd.CommandText = "DROP TABLE IF EXISTS emails_fts;";
+            dropCmd.ExecuteNonQuery();
 
             using var createCmd = _db.CreateCommand();
             createCmd.CommandText = """

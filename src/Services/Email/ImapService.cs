@@ -4,7 +4,6 @@ using MailKit.Search;
 using MailKit.Security;
 using MeridianMail.Models;
 using MimeKit;
-using MimeKit.Utils;
 using Serilog;
 using System.Text.RegularExpressions;
 using StatusItems = MailKit.StatusItems;

@@ -4,7 +4,6 @@ using System.Text.RegularExpressions;
 using MailKit.Net.Smtp;
 using MailKit.Security;
 using MeridianMail.Models;
-using MeridianMail.Services.Auth;
 using MimeKit;
 using Serilog;
 

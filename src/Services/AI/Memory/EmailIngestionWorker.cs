@@ -3,9 +3,7 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Security.Cryptography;
 using System.Threading.Channels;
-using MailKit;
 using MeridianMail.Models;
-using MeridianMail.Services.AI.Memory;
 
 namespace MeridianMail.Services.AI.Memory;
 
@@ -15,11 +13,11 @@ public sealed partial class EmailIngestionWorker : IDisposable
     /// Bounded to 32 batches. A write to a full queue fails, and EnqueueSnapshot then persists the
     /// batch to a safe point file instead.
     /// </summary>
-    private readonly System.Threading.Channels.Channel<EmailIngestionBatch> _queue;
+    private readonly Channel<EmailIngestionBatch> _queue;
     private readonly ITextEmbeddingService _embeddingService;
     private readonly IVectorMemoryStore _vectorStore;
     private readonly string _safePointDirectory;
-    private readonly System.Threading.Tasks.Task[] _workers;
+    private readonly Task[] _workers;
     private readonly CancellationTokenSource _shutdown = new();
 
     private bool _disposed;
@@ -39,7 +37,7 @@ public sealed partial class EmailIngestionWorker : IDisposable
 
         // With Wait, TryWrite returns false on a full queue instead of evicting a queued batch that
         // has no safe point file yet.
-        _queue = System.Threading.Channels.Channel.CreateBounded<EmailIngestionBatch>(new BoundedChannelOptions(32)
+        _queue = Channel.CreateBounded<EmailIngestionBatch>(new BoundedChannelOptions(32)
         {
             SingleReader = false,
             SingleWriter = false,

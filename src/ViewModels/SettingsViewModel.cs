@@ -17,7 +17,7 @@ public partial class SettingsViewModel : ObservableObject
     private readonly ISettingsService _settings;
     private readonly IDatabaseService _db;
     private readonly IImapService _imap;
-    public event System.Action? SignedOut;
+    public event Action? SignedOut;
 
     // ── License ──────────────────────────────────────────────
 
@@ -92,7 +92,7 @@ public partial class SettingsViewModel : ObservableObject
             // Malformed account JSON leaves AccountEmail as it was instead of throwing.
             try
             {
-                var acct = System.Text.Json.JsonSerializer.Deserialize<Models.EmailAccount>(accountJson);
+                var acct = System.Text.Json.JsonSerializer.Deserialize<EmailAccount>(accountJson);
                 AccountEmail = acct?.Email ?? "";
             }
             catch { }

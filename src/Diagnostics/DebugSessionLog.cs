@@ -7,6 +7,6 @@ namespace MeridianMail.Diagnostics;
 /// </summary>
 public static class DebugSessionLog
 {
-    public static void Write(string hypothesis, string location, string message, object? data = null)
-        => Log.Debug("[{Hypothesis}] {Location}: {Message} {@Data}", hypothesis, location, message, data);
+    public static void Write(string location, string message, object? data = null)
+        => Log.Debug("{Location}: {Message} {@Data}", location, message, data);
 }

@@ -106,7 +106,7 @@ public partial class InboxView : Page
         // Set before any await. OnViewModelPropertyChanged and the WebView retry loop both refuse
         // to touch EmailWebView until this flag is true.
         _inboxSurfaceActive = true;
-        DebugSessionLog.Write("H6", "InboxView.Page_Loaded", "entry", new { hash = GetHashCode() });
+        DebugSessionLog.Write("InboxView.Page_Loaded", "entry", new { hash = GetHashCode() });
         // Unloaded detaches these handlers, so a page loaded again hooks them anew; removing
         // first keeps a single hook on the first load, when the constructor has hooked them.
         ViewModel.PropertyChanged -= OnViewModelPropertyChanged;
@@ -136,7 +136,7 @@ public partial class InboxView : Page
         // Runs last, after folders and emails have loaded, so background work resumes against the
         // newly loaded mailbox.
         ViewModel.ResumeMailboxBackgroundWorkIfNeeded();
-        DebugSessionLog.Write("H6", "InboxView.Page_Loaded", "completed", new { hash = GetHashCode() });
+        DebugSessionLog.Write("InboxView.Page_Loaded", "completed", new { hash = GetHashCode() });
     }
 
     private void Page_Unloaded(object sender, RoutedEventArgs e)
@@ -154,7 +154,7 @@ public partial class InboxView : Page
         if (ViewModel is null) return;
 
         _inboxSurfaceActive = false;
-        DebugSessionLog.Write("H6", "InboxView.TeardownInboxBindings", "teardown", new { hash = GetHashCode() });
+        DebugSessionLog.Write("InboxView.TeardownInboxBindings", "teardown", new { hash = GetHashCode() });
 
         ViewModel.CancelInFlightEmailFetch();
         ViewModel.PropertyChanged -= OnViewModelPropertyChanged;

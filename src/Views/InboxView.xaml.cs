@@ -1568,7 +1568,7 @@ public partial class InboxView : Page
     /// when the panel opened, and reloads the folder, instead of searching. Any other text restarts the debounce, so typing
     /// "inv" fires one search about 220 ms after the last key, not three.
     /// </summary>
-    private void TextBox_TextChanged(object sender, TextChangedEventArgs e)
+    private void InboxSearchBox_TextChanged(object sender, TextChangedEventArgs e)
     {
         if (!_searchPanelVisible || _suppressSearchTextChanged)
         {
@@ -1598,7 +1598,7 @@ public partial class InboxView : Page
     /// The search toggle. Opening captures the current list first. Closing clears the query and
     /// restores that list.
     /// </summary>
-    private void Button_Click(object sender, RoutedEventArgs e)
+    private void SearchToggleButton_Click(object sender, RoutedEventArgs e)
     {
         if (_searchPanelVisible)
         {

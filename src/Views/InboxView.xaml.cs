@@ -570,7 +570,7 @@ public partial class InboxView : Page
 
         var sanitized = ScriptTagRegex.Replace(htmlBody, string.Empty);
 
-        var normalized = StyleAttributeRegex.Replace(sanitized, match =>
+        return StyleAttributeRegex.Replace(sanitized, match =>
         {
             var quote = match.Groups["quote"].Value;
             var styleText = match.Groups["style"].Value;
@@ -579,8 +579,6 @@ public partial class InboxView : Page
                 ? string.Empty
                 : $"style={quote}{normalizedStyle}{quote}";
         });
-
-        return normalized;
     }
 
     /// <summary>
@@ -1112,8 +1110,8 @@ public partial class InboxView : Page
         if (ViewModel!.SelectedEmail is not null)
         {
             // The duration runs from now until 09:00 tomorrow. Called at 22:00, it gives 11 hours.
-            var tomorrow9am = DateTime.Today.AddDays(1).AddHours(9) - DateTime.Now;
-            ViewModel.SnoozeEmailCommand.Execute((ViewModel.SelectedEmail!, tomorrow9am));
+            var untilTomorrow9am = DateTime.Today.AddDays(1).AddHours(9) - DateTime.Now;
+            ViewModel.SnoozeEmailCommand.Execute((ViewModel.SelectedEmail!, untilTomorrow9am));
         }
     }
 

@@ -358,14 +358,14 @@ namespace MeridianMail.ViewModels
         private void RefreshContextLabel()
         {
             var count = SafeEmailCount();
-            var sessionToken = _sessionState.Snapshot().SessionId;
+            var sessionId = _sessionState.Snapshot().SessionId;
             // Requires SessionId to be at least 8 characters, otherwise the range throws. This
             // also runs from the constructor.
-            var compactSessionToken = sessionToken[^8..];
+            var compactSessionId = sessionId[^8..];
             var selected = _selectedEmailContext == null ? string.Empty : "selected + ";
             ContextLabel = count > 0
-                ? $"Mailbox AI: {selected}{count} cached emails searchable · session {compactSessionToken}"
-                : $"Mailbox AI ready · session {compactSessionToken}";
+                ? $"Mailbox AI: {selected}{count} cached emails searchable · session {compactSessionId}"
+                : $"Mailbox AI ready · session {compactSessionId}";
         }
 
         private int SafeEmailCount()

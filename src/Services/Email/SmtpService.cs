@@ -248,7 +248,7 @@ public sealed class SmtpService : ISmtpService
 
     private static IEnumerable<InternetAddress> ParseAddresses(string addresses)
     {
-        return EmailAddressParser.ParseMailboxAddresses(addresses).Select(address => (InternetAddress)address);
+        return EmailAddressParser.ParseMailboxAddresses(addresses);
     }
 
     private static string HtmlToPlainText(string html)
